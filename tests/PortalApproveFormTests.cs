@@ -105,7 +105,7 @@ namespace BelvoVik.Tac.ClientServices.Gui.Tests
         [Theory]
         [InlineData("changed owner", "Unable to verify site data signature.")]
         [InlineData("no certificate", "Unable to parse site data. Certificate data is missing.")]
-        [InlineData("certificate not issued by the TAC CA", "")]
+        [InlineData("certificate not issued by the TAC CA", "Public key presented not for certificate signature")]
         [InlineData("no answer", "Unable to download site's identification data.")]
         public void UnverifiedSitesAreRefused(string fault, string error)
         {
