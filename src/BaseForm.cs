@@ -46,16 +46,18 @@ namespace BelvoVik.Tac.ClientServices.Gui
                     stream.Write(bytes, 0, bytes.Length);
                     // The response is read inside the request-stream block; the body is drained
                     // and discarded, only completion matters.
-                    HttpWebResponse response = (HttpWebResponse) http.GetResponse();
-                    if (response.ContentLength > 0)
+                    using (HttpWebResponse response = (HttpWebResponse) http.GetResponse())
                     {
-                        using (Stream stream2 = response.GetResponseStream())
+                        if (response.ContentLength > 0)
                         {
-                            if (stream2 != null)
+                            using (Stream stream2 = response.GetResponseStream())
                             {
-                                using (StreamReader streamReader = new StreamReader(stream2))
+                                if (stream2 != null)
                                 {
-                                    streamReader.ReadToEnd();
+                                    using (StreamReader streamReader = new StreamReader(stream2))
+                                    {
+                                        streamReader.ReadToEnd();
+                                    }
                                 }
                             }
                         }

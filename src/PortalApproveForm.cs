@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
@@ -10,6 +11,8 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Security;
 using BelvoVik.Tac.ClientServices.Gui.Properties;
@@ -403,6 +406,32 @@ namespace BelvoVik.Tac.ClientServices.Gui
             {
                 throw new InvalidOperationException("Unable to verify site data signature.");
             }
+            // The signed data stands only for the site that its certificate names (DNS names and IP
+            // addresses, else the common name): the same data from another address is refused.
+            var siteHost = new Uri(_siteAddress).DnsSafeHost;
+            IPAddress siteIpAddress;
+            var siteIpName = IPAddress.TryParse(siteHost, out siteIpAddress) ? new DerOctetString(siteIpAddress.GetAddressBytes()).ToString() : null;
+            var siteNames = siteCert.GetSubjectAlternativeNames();
+            var isSiteNamed = false;
+            if (siteNames == null)
+            {
+                foreach (String name in siteCert.SubjectDN.GetValueList(X509Name.CN))
+                {
+                    isSiteNamed |= String.Equals(name, siteHost, StringComparison.OrdinalIgnoreCase);
+                }
+            }
+            else
+            {
+                foreach (IList name in siteNames)
+                {
+                    isSiteNamed |= ((Int32)name[0] == GeneralName.DnsName && String.Equals((String)name[1], siteHost, StringComparison.OrdinalIgnoreCase))
+                                   || ((Int32)name[0] == GeneralName.IPAddress && String.Equals((String)name[1], siteIpName, StringComparison.Ordinal));
+                }
+            }
+            if (!isSiteNamed)
+            {
+                throw new InvalidOperationException("Unable to validate site certificate. Certificate doesn't name the site address.");
+            }
             // Get owner
             var ownerNode = xDoc.SelectSingleNode("//discovery/site/owner");
             if (ownerNode == null)
@@ -424,6 +453,10 @@ namespace BelvoVik.Tac.ClientServices.Gui
 
         private void WorkerRunWorkerCompleted(Object sender, RunWorkerCompletedEventArgs e)
         {
+            if (IsDisposed)
+            {
+                return; /* Closed while loading: nothing left to show or unlock. */
+            }
             if (_loadDataError != null)
             {
                 MessageBox.Show(this, "Error during data load: " + _loadDataError, "", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -553,6 +586,10 @@ namespace BelvoVik.Tac.ClientServices.Gui
             if (disposing && (components != null))
             {
                 components.Dispose();
+            }
+            if (disposing)
+            {
+                _unlockTimer.Dispose();
             }
             base.Dispose(disposing);
         }

@@ -106,6 +106,7 @@ namespace BelvoVik.Tac.ClientServices.Gui.Tests
         [InlineData("changed owner", "Unable to verify site data signature.")]
         [InlineData("no certificate", "Unable to parse site data. Certificate data is missing.")]
         [InlineData("certificate not issued by the TAC CA", "Public key presented not for certificate signature")]
+        [InlineData("another site's address", "Unable to validate site certificate. Certificate doesn't name the site address.")]
         [InlineData("no answer", "Unable to download site's identification data.")]
         public void UnverifiedSitesAreRefused(string fault, string error)
         {
@@ -122,6 +123,10 @@ namespace BelvoVik.Tac.ClientServices.Gui.Tests
                         break;
                     case "certificate not issued by the TAC CA":
                         server.Discovery = Discovery(Convert.ToBase64String(Resources.PS_Root_CA_Cert), "Example Corp", "Example Corp");
+                        break;
+                    case "another site's address":
+                        server.Discovery = Discovery(SiteCertificate, "Example Corp", "Example Corp");
+                        siteUrl = server.Url.Replace("127.0.0.1", "127.0.0.2");
                         break;
                     default:
                         siteUrl = "http://127.0.0.1:" + TestSupport.FreePort() + "/";

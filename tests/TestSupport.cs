@@ -122,7 +122,7 @@ namespace BelvoVik.Tac.ClientServices.Gui.Tests
     }
 
     /// <summary>
-    /// Plays the client service and a site on 127.0.0.1: records each POST whose "key" matches,
+    /// Plays the client service and a site on 127.0.0.1 (and 127.0.0.2): records each POST whose "key" matches,
     /// answers others with 403, and serves <see cref="Discovery"/> as tacgw/cs-discovery.xml.
     /// </summary>
     internal sealed class TestServer : IDisposable
@@ -137,6 +137,8 @@ namespace BelvoVik.Tac.ClientServices.Gui.Tests
             _key = key;
             Url = "http://127.0.0.1:" + TestSupport.FreePort() + "/";
             _listener.Prefixes.Add(Url);
+            // The same site on another address, which its certificate doesn't name.
+            _listener.Prefixes.Add(Url.Replace("127.0.0.1", "127.0.0.2"));
             _listener.Start();
             _listener.BeginGetContext(OnRequest, null);
         }
