@@ -41,20 +41,20 @@ namespace BelvoVik.Tac.ClientServices.Gui
                 http.ContentType = "application/json;charset=utf-8";
                 http.ContentLength = bytes.Length;
                 http.UserAgent = "TAC-CS-GUI/" + Assembly.GetExecutingAssembly().GetName().Version;
-                using (Stream stream = http.GetRequestStream())
+                using (Stream requestStream = http.GetRequestStream())
                 {
-                    stream.Write(bytes, 0, bytes.Length);
+                    requestStream.Write(bytes, 0, bytes.Length);
                     // The response is read inside the request-stream block; the body is drained
                     // and discarded, only completion matters.
                     using (HttpWebResponse response = (HttpWebResponse) http.GetResponse())
                     {
                         if (response.ContentLength > 0)
                         {
-                            using (Stream stream2 = response.GetResponseStream())
+                            using (Stream responseStream = response.GetResponseStream())
                             {
-                                if (stream2 != null)
+                                if (responseStream != null)
                                 {
-                                    using (StreamReader streamReader = new StreamReader(stream2))
+                                    using (StreamReader streamReader = new StreamReader(responseStream))
                                     {
                                         streamReader.ReadToEnd();
                                     }

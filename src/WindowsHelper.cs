@@ -64,11 +64,11 @@ namespace BelvoVik.Tac.ClientServices.Gui
             {
                 try
                 {
-                    using (var p = Process.GetProcessById(int.Parse(strPid)))
+                    using (var process = Process.GetProcessById(int.Parse(strPid)))
                     {
-                        if (p != null)
+                        if (process != null)
                         {
-                            var handle = p.MainWindowHandle;
+                            var handle = process.MainWindowHandle;
                             if (handle != IntPtr.Zero)
                             {
                                 // DEFAULTTONEAREST always yields a monitor for a valid window,
@@ -81,18 +81,18 @@ namespace BelvoVik.Tac.ClientServices.Gui
 
                                     if (GetMonitorInfo(monitor, ref monitorInfo))
                                     {
-                                        foreach (var t in Screen.AllScreens)
+                                        foreach (var screen in Screen.AllScreens)
                                         {
                                             // A screen matches only when both the device name and
                                             // the primary flag agree; Flags is compared whole, so
                                             // any extra flag bit would make a primary monitor read
                                             // as non-primary.
-                                            if (t.Primary == (monitorInfo.Flags == MONITORINFOF_PRIMARY)
-                                                && t.DeviceName == monitorInfo.DeviceName)
+                                            if (screen.Primary == (monitorInfo.Flags == MONITORINFOF_PRIMARY)
+                                                && screen.DeviceName == monitorInfo.DeviceName)
                                             {
                                                 // Only the top-left corner is moved onto the working
                                                 // area of that screen; the size is left unchanged.
-                                                form.Location = t.WorkingArea.Location;
+                                                form.Location = screen.WorkingArea.Location;
                                                 break;
                                             }
                                         }
