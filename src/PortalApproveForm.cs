@@ -109,8 +109,8 @@ namespace BelvoVik.Tac.ClientServices.Gui
                 _siteAddressFull = _siteAddress + "\r\n(";
                 try
                 {
-                    var siteIpEndPoint = Dns.GetHostEntry(new Uri(_siteAddress).DnsSafeHost);
-                    var siteIpAddresses = siteIpEndPoint.AddressList;
+                    var siteHostEntry = Dns.GetHostEntry(new Uri(_siteAddress).DnsSafeHost);
+                    var siteIpAddresses = siteHostEntry.AddressList;
                     if (siteIpAddresses != null && siteIpAddresses.Length > 0)
                     {
                         for (Int32 index = 0; index < Math.Min(siteIpAddresses.Length, 2); index += 1)
@@ -357,9 +357,7 @@ namespace BelvoVik.Tac.ClientServices.Gui
 
 
             //Prepare for signature validation.
-            String strToSign;
-
-            var siteCert = Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(certificateChain[0]);
+            var siteCert = DotNetUtilities.FromX509Certificate(certificateChain[0]);
 
             if (certificateChain.Count != 3)
             {
@@ -369,13 +367,13 @@ namespace BelvoVik.Tac.ClientServices.Gui
             {
                 for (int i = 0; i < certificateChain.Count; ++i)
                 {
-                    var currentCertificate = Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(certificateChain[i]);
+                    var currentCertificate = DotNetUtilities.FromX509Certificate(certificateChain[i]);
                     if (!currentCertificate.IsValidNow)
                     {
                         throw new InvalidOperationException("Unable to validate site certificate. Certificate is expired. Subject: " + currentCertificate.SubjectDN + ".");
                     }
                     // Validate chain
-                    var issuerCertificate = Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(i + 1 < certificateChain.Count ? certificateChain[i + 1] : certificateChain[i]);
+                    var issuerCertificate = DotNetUtilities.FromX509Certificate(i + 1 < certificateChain.Count ? certificateChain[i + 1] : certificateChain[i]);
                     currentCertificate.Verify(issuerCertificate.GetPublicKey());
                 }
             }
@@ -385,8 +383,7 @@ namespace BelvoVik.Tac.ClientServices.Gui
             {
                 throw new InvalidOperationException("Unable to parse site data. Site data is missing.");
             }
-            strToSign = siteNode.InnerXml;
-            var dataToSign = Encoding.UTF8.GetBytes(strToSign);
+            var dataToSign = Encoding.UTF8.GetBytes(siteNode.InnerXml);
             //Read the signature node
             var signatureAlgoNode = xDoc.SelectSingleNode("//discovery/signature/algo");
             if (signatureAlgoNode == null)
